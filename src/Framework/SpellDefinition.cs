@@ -34,5 +34,5 @@ public sealed class SpellDefinition
     public string DisplayName => string.IsNullOrEmpty(NameKey) ? Id : Loc.T(NameKey);
 }
 
-/// <summary>魔法が発動したときに呼ばれる実処理。</summary>
-public delegate void SpellCastHandler(SpellCast cast);
+/// <summary>魔法が発動したときに呼ばれる実処理。発動できたら <c>true</c>。</summary>
+public delegate bool SpellCastHandler(Player player, SpellCast cast);

@@ -16,7 +16,7 @@ public static class SpellLoadout
     private static readonly string[] _ids = new string[SlotCount];
     private static string[] _defaults = new string[SlotCount];
 
-    public static void SetDefaults(string[] ids)
+    public static void SetDefaults(params string[] ids)
     {
         // The array is used as is and read for every slot index, so it needs at least four
         // entries.

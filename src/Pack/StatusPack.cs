@@ -185,7 +185,7 @@ namespace StarlightMagic.Pack
             System.Action<Character> effect)
         {
             // A missing target fails before TrySpend, so aiming at nothing costs no eitr.
-            if (!SpellArea.TryGetTarget(_range.Value, out var point))
+            if (!IonCannon.TryGetTarget(_range.Value, out var point))
             {
                 cast.Fail(Loc.T("starlight_msg_no_target"));
                 return false;

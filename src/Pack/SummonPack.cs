@@ -140,7 +140,7 @@ namespace StarlightMagic.Pack
             if (prefab == null) return false;
 
             // 印で地点を指したならそこへ、さもなくば足元へ
-            if (!SpellArea.TryGetTarget(_sentinelRange.Value, out var origin)) origin = player.transform.position;
+            if (!IonCannon.TryGetTarget(_sentinelRange.Value, out var origin)) origin = player.transform.position;
 
             // Eitr is spent only after the prefab and target checks pass, so a failed lookup costs
             // nothing.
