@@ -37,7 +37,8 @@ internal static class Play
             Object.Destroy(c.gameObject);
         }
         Player player = World.SpawnPlayer(new Dictionary<string, string>());
-        World.Wait(0.5f);
+        // Lets the last test's cooldowns and visuals run out.
+        World.Wait(1.5f);
         Cheats(true);
         for (int i = 0; i < slots.Length; i++)
         {

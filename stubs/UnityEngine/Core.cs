@@ -12,7 +12,13 @@ namespace UnityEngine
     {
         internal bool m_destroyed;
 
-        public string name { get; set; } = "";
+        private string _name = "";
+
+        public virtual string name
+        {
+            get => _name;
+            set => _name = value;
+        }
 
         public Object()
         {
@@ -133,13 +139,19 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+
+        public override string name
+        {
+            get => gameObject?.name ?? "";
+            set => gameObject.name = value;
+        }
         internal override bool Alive => !m_destroyed && gameObject != null && !gameObject.m_destroyed;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public override string ToString() => gameObject?.name ?? name;
+        public override string ToString() => name;
     }
 
     public class Behaviour : Component
