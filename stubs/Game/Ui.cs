@@ -104,9 +104,11 @@ public class MessageHud : MonoBehaviour
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
-    internal Vector3 LastShake;
 
-    public void AddShake(Vector3 point, float range, float strength, bool continous) => LastShake = point;
+    /// <summary>Nothing is drawn, so a shake changes nothing.</summary>
+    public void AddShake(Vector3 point, float range, float strength, bool continous)
+    {
+    }
 
     // The camera sits at the local player's eyes.
     private void Update()

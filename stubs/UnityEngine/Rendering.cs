@@ -78,7 +78,6 @@ namespace UnityEngine
         public Color GetColor(string property) => _values.TryGetValue(property, out object v) && v is Color c ? c : Color.white;
         public void SetColor(string property, Color value) => _values[property] = value;
         public Texture GetTexture(string property) => _values.TryGetValue(property, out object v) ? v as Texture : null;
-        public float GetFloat(string property) => _values.TryGetValue(property, out object v) && v is float f ? f : 0f;
         public void SetFloat(string property, float value) => _values[property] = value;
         public void SetInt(string property, int value) => _values[property] = (float)value;
     }
