@@ -14,6 +14,9 @@ public class LearningTests
 {
     private static ConfigEntry<float> CreatureChance(int tier) => Plugin.Instance.Config.Bind("Loot", $"Tier{tier}CreatureChance", 0f);
 
+    private static int Tomes(Player player, string name) =>
+        player.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
+
     [Fact]
     public void Texts_come_from_the_translation_file_in_words()
     {
@@ -35,13 +38,13 @@ public class LearningTests
         Assert.StartsWith("Hurls a bolt of starlight", Localization.instance.Localize(tome.m_description));
 
         World.Type("starlight_givetome starlight.bolt 2");
-        Assert.Equal(2, player.GetInventory().CountItems(tome.m_name));
+        Assert.Equal(2, Tomes(player, tome.m_name));
         int mark = Play.Mark();
         World.Press(KeyCode.Alpha1);
 
         Assert.Equal(1, SpellProgress.Rank("starlight.bolt"));
         Assert.Equal("starlight.bolt", SpellLoadout.GetUsable(0)?.Id);
-        Assert.Equal(1, player.GetInventory().CountItems(tome.m_name));
+        Assert.Equal(1, Tomes(player, tome.m_name));
         Assert.Contains("[Message Center] You read about Star Bolt (rank 1).", Play.Since(mark));
     }
 

@@ -32,7 +32,7 @@ internal static class Play
     /// <summary>A new character, alone, with these spells read once and put in slots H, J, K and L, and full eitr.</summary>
     internal static Player Fresh(params string[] slots)
     {
-        foreach (Character c in Character.GetAllCharacters().Where(c => !c.IsPlayer()))
+        foreach (Character c in Character.GetAllCharacters().Where(c => c is not Player))
         {
             Object.Destroy(c.gameObject);
         }

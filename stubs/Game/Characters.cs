@@ -175,7 +175,6 @@ public class Character : MonoBehaviour
     public Vector3 GetCenterPoint() => transform.position + Vector3.up * (m_height / 2f);
     public void SetTamed(bool tamed) => _tamed = tamed;
     public bool IsTamed() => _tamed;
-    public virtual bool IsPlayer() => false;
 
     public void Heal(float hp, bool showText = true) => _hp = Mathf.Min(GetMaxHealth(), _hp + hp);
 
@@ -232,8 +231,6 @@ public class Player : Character
     }
 
     protected override void OnDeath() { }
-
-    public override bool IsPlayer() => true;
 
     /// <summary>Health, stamina and eitr from the food eaten; with no food these are all 0.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

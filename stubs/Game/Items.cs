@@ -42,13 +42,11 @@ public struct Vector2i
 
 public class Inventory
 {
-    private readonly string _name;
     private readonly int _width, _height;
     private readonly List<ItemDrop.ItemData> _items = new List<ItemDrop.ItemData>();
 
     public Inventory(string name, int width, int height)
     {
-        _name = name;
         _width = width;
         _height = height;
     }
@@ -86,8 +84,6 @@ public class Inventory
         if (item.m_stack <= 0) _items.Remove(item);
         return true;
     }
-
-    public int CountItems(string name) => _items.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
 }
 
 public class ObjectDB : MonoBehaviour
