@@ -41,15 +41,13 @@ namespace Jotunn.Entities
         {
             GameObject source = Managers.PrefabManager.Cache.GetPrefab<GameObject>(basePrefabName);
             ItemPrefab = Managers.PrefabManager.Instance.CreateClonedPrefab(name, source);
-            ItemDrop = ItemPrefab.GetComponent<ItemDrop>();
-            ItemDrop.ItemData.SharedData shared = ItemDrop.m_itemData.m_shared;
+            ItemDrop.ItemData.SharedData shared = ItemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_name = itemConfig.Name ?? shared.m_name;
             shared.m_description = itemConfig.Description ?? shared.m_description;
             shared.m_icons = itemConfig.Icons ?? shared.m_icons;
         }
 
         public GameObject ItemPrefab { get; }
-        public ItemDrop ItemDrop { get; }
     }
 
     public abstract class ConsoleCommand

@@ -244,10 +244,11 @@ public class SpellTests
         World.Press(KeyCode.H);
         World.Frame();
         Transform holder = Assert.Single(Play.Scene("StarlightMotes")).transform;
-        Assert.Equal(3, holder.childCount);
-        for (int i = 0; i < 3; i++)
+        MeshRenderer[] orbs = holder.GetComponentsInChildren<MeshRenderer>();
+        Assert.Equal(3, orbs.Length);
+        foreach (MeshRenderer orb in orbs)
         {
-            Vector3 offset = holder.GetChild(i).position - holder.position;
+            Vector3 offset = orb.transform.position - holder.position;
             Assert.Equal(1.3f, new Vector3(offset.x, 0f, offset.z).magnitude, 3);
         }
 

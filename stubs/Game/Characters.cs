@@ -44,7 +44,6 @@ public class HitData
     private Character _attacker;
 
     public void SetAttacker(Character attacker) => _attacker = attacker;
-    public Character GetAttacker() => _attacker;
 
     internal HitData Clone() => (HitData)MemberwiseClone();
 

@@ -108,42 +108,11 @@ public class DropTable
     }
 
     public List<DropData> m_drops = new List<DropData>();
-    public int m_dropMin = 1;
-    public int m_dropMax = 1;
-
-    /// <summary>Draws between m_dropMin and m_dropMax entries, each picked by its weight.</summary>
-    public List<GameObject> GetDropList()
-    {
-        var result = new List<GameObject>();
-        float total = m_drops.Sum(d => d.m_weight);
-        int count = UnityEngine.Random.Range(m_dropMin, m_dropMax + 1);
-        for (int n = 0; n < count && total > 0f; n++)
-        {
-            float pick = UnityEngine.Random.value * total;
-            foreach (DropData d in m_drops)
-            {
-                pick -= d.m_weight;
-                if (pick > 0f) continue;
-                int stack = UnityEngine.Random.Range(d.m_stackMin, d.m_stackMax + 1);
-                for (int i = 0; i < stack; i++) result.Add(d.m_item);
-                break;
-            }
-        }
-        return result;
-    }
 }
 
 public class Container : MonoBehaviour
 {
     public DropTable m_defaultItems = new DropTable();
-    private readonly Inventory _inventory = new Inventory("Chest", 5, 2);
-
-    private void Awake()
-    {
-        foreach (GameObject item in m_defaultItems.GetDropList()) _inventory.AddItem(item, 1);
-    }
-
-    public Inventory GetInventory() => _inventory;
 }
 
 public class Trader : MonoBehaviour

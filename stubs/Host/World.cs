@@ -31,8 +31,6 @@ namespace Host
         public const float FrameTime = 0.05f;
         private static bool _started;
 
-        public static List<BaseUnityPlugin> Plugins { get; private set; }
-
         /// <summary>Starts the world once: content, plug-in, vanilla prefabs event, Game, then the scene.</summary>
         public static void Start(string pluginAssembly = "StarlightMagic")
         {
@@ -50,7 +48,7 @@ namespace Host
             GUIManager.CustomGUIFront = new GameObject("CustomGUIFront");
             Content.Load();
 
-            Plugins = Chainloader.LoadPlugins(Assembly.Load(pluginAssembly));
+            Chainloader.LoadPlugins(Assembly.Load(pluginAssembly));
             PrefabManager.RaiseVanillaPrefabsAvailable();
             new GameObject("Game").AddComponent<Game>();
             Frame();

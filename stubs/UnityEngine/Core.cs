@@ -198,8 +198,6 @@ namespace UnityEngine
         }
 
         public Transform root => parent == null ? this : parent.root;
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
