@@ -108,11 +108,29 @@ public class DropTable
     }
 
     public List<DropData> m_drops = new List<DropData>();
+    public int m_dropMin = 1;
+    public int m_dropMax = 1;
 }
 
 public class Container : MonoBehaviour
 {
     public DropTable m_defaultItems = new DropTable();
+    private readonly Inventory _inventory = new Inventory("Container", 4, 2);
+
+    public Inventory GetInventory() => _inventory;
+
+    /// <summary>A placed chest fills itself: m_dropMin to m_dropMax picks by weight, each with a stack from its range.</summary>
+    private void Awake()
+    {
+        List<DropTable.DropData> drops = m_defaultItems.m_drops;
+        int picks = UnityEngine.Random.Range(m_defaultItems.m_dropMin, m_defaultItems.m_dropMax + 1);
+        for (int i = 0; i < picks && drops.Count > 0; i++)
+        {
+            float roll = UnityEngine.Random.value * drops.Sum(d => d.m_weight);
+            DropTable.DropData pick = drops.FirstOrDefault(d => (roll -= d.m_weight) < 0f, drops[drops.Count - 1]);
+            _inventory.AddItem(pick.m_item, UnityEngine.Random.Range(pick.m_stackMin, pick.m_stackMax + 1));
+        }
+    }
 }
 
 public class Trader : MonoBehaviour

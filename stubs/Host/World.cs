@@ -64,6 +64,10 @@ namespace Host
             Spawn("Goblin", new Vector3(3f, 0f, 10f));
             Spawn("rock4_copper", new Vector3(8f, 0f, 4f));
             Spawn("stone_wall_4x2", new Vector3(0f, 0f, 25f));
+            Spawn("Haldor", new Vector3(-6f, 0f, -15f));
+            Spawn("TreasureChest_forestcrypt", new Vector3(2f, 0f, -15f));
+            Spawn("TreasureChest_sunkencrypt", new Vector3(4f, 0f, -15f));
+            Spawn("TreasureChest_plains_stone", new Vector3(6f, 0f, -15f));
             Frame();
         }
 
@@ -174,6 +178,22 @@ namespace Host
             {
                 sb.AppendLine($"  {Localize(c.m_name)}{(c.IsTamed() ? " (tamed)" : "")} at {c.transform.position}: health {c.GetHealth():0.#}/{c.GetMaxHealth():0.#}");
                 foreach (StatusEffect se in c.GetSEMan().GetStatusEffects()) sb.AppendLine("    effect " + Describe(se));
+            }
+            IEnumerable<GameObject> placed = Engine.Objects.Where(g => g.InScene && g.transform.parent == null).ToList();
+            sb.AppendLine("Items on the ground:");
+            foreach (ItemDrop item in placed.Select(g => g.GetComponent<ItemDrop>()).Where(i => i != null))
+            {
+                sb.AppendLine($"  {Localize(item.m_itemData.m_shared.m_name)} x{item.m_itemData.m_stack} at {item.transform.position}");
+            }
+            foreach (Container chest in placed.Select(g => g.GetComponent<Container>()).Where(c => c != null))
+            {
+                sb.AppendLine($"Chest {Utils.GetPrefabName(chest.gameObject)} at {chest.transform.position}: " +
+                    string.Join(", ", chest.GetInventory().GetAllItems().Select(i => $"{Localize(i.m_shared.m_name)} x{i.m_stack}")));
+            }
+            foreach (Trader trader in placed.Select(g => g.GetComponent<Trader>()).Where(t => t != null))
+            {
+                sb.AppendLine($"Trader {Utils.GetPrefabName(trader.gameObject)} at {trader.transform.position} sells: " +
+                    string.Join(", ", trader.m_items.Select(t => $"{Localize(t.m_prefab.m_itemData.m_shared.m_name)} x{t.m_stack} for {t.m_price}")));
             }
             sb.AppendLine("Visible:");
             foreach (GameObject go in Engine.Objects.Where(g => g.InScene && g.activeInHierarchy))
