@@ -108,8 +108,6 @@ public class DropTable
     }
 
     public List<DropData> m_drops = new List<DropData>();
-    public int m_dropMin = 1;
-    public int m_dropMax = 1;
 }
 
 public class Container : MonoBehaviour
@@ -119,11 +117,11 @@ public class Container : MonoBehaviour
 
     public Inventory GetInventory() => _inventory;
 
-    /// <summary>A placed chest fills itself: m_dropMin to m_dropMax picks by weight, each with a stack from its range.</summary>
+    /// <summary>A placed chest fills itself: two or three picks by weight, each with a stack from its range.</summary>
     private void Awake()
     {
         List<DropTable.DropData> drops = m_defaultItems.m_drops;
-        int picks = UnityEngine.Random.Range(m_defaultItems.m_dropMin, m_defaultItems.m_dropMax + 1);
+        int picks = UnityEngine.Random.Range(2, 4);
         for (int i = 0; i < picks && drops.Count > 0; i++)
         {
             float roll = UnityEngine.Random.value * drops.Sum(d => d.m_weight);

@@ -37,8 +37,6 @@ namespace Host
             foreach (string chest in new[] { "TreasureChest_forestcrypt", "TreasureChest_sunkencrypt", "TreasureChest_plains_stone" })
             {
                 Container c = Prefab(chest).AddComponent<Container>();
-                c.m_defaultItems.m_dropMin = 2;
-                c.m_defaultItems.m_dropMax = 3;
                 c.m_defaultItems.m_drops.Add(new DropTable.DropData { m_item = Find("Coins"), m_stackMin = 5, m_stackMax = 10, m_weight = 1f });
                 c.m_defaultItems.m_drops.Add(new DropTable.DropData { m_item = Find("Amber"), m_stackMin = 1, m_stackMax = 1, m_weight = 1f });
             }
