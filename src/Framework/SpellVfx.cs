@@ -38,6 +38,7 @@ public static class SpellVfx
         renderer.shadowCastingMode = ShadowCastingMode.Off;
         Color c = spell.VfxColor;
         renderer.sharedMaterial = new Material(Shader.Find("Sprites/Default")) { color = new Color(c.r, c.g, c.b, 0.5f) };
+        Object.Destroy(renderer.sharedMaterial, Lifetime);
         Object.Destroy(go, Lifetime);
     }
 }

@@ -207,6 +207,8 @@ internal static class IonCannon
             t += Time.deltaTime;
         }
 
+        // The cylinders' material copies are not destroyed with the root, so they go with it here.
+        foreach (var r in new[] { marker, beam, core }) Object.Destroy(r.sharedMaterial);
         Object.Destroy(root);
     }
 

@@ -19,6 +19,7 @@ namespace StarlightMagic.Pack
         private int _next;
 
         private readonly List<Transform> _orbs = new List<Transform>();
+        private readonly List<Material> _materials = new List<Material>();
 
         private const float OrbitRadius = 1.3f;
         private const float OrbitHeight = 1.7f;
@@ -52,6 +53,7 @@ namespace StarlightMagic.Pack
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             r.receiveShadows = false;
             r.material = new Material(Shader.Find("Sprites/Default")) { color = new Color(color.r, color.g, color.b, 0.9f) };
+            _materials.Add(r.sharedMaterial);
 
             var light = new GameObject("light").AddComponent<Light>();
             light.transform.SetParent(orb.transform, false);
@@ -60,6 +62,12 @@ namespace StarlightMagic.Pack
             light.range = 4f;
             light.intensity = 1.6f;
             return orb.transform;
+        }
+
+        // The orbs' materials are not destroyed with the holder, so they go with it.
+        private void OnDestroy()
+        {
+            foreach (var material in _materials) Object.Destroy(material);
         }
 
         private void Update()
