@@ -73,10 +73,9 @@ public static class SpellCommands
                     SpellProgress.AddRead(spell.Id);
                 }
 
-                // Rank is cast to int for the message, and both values are read after all the
-                // reads for this spell are added.
+                // Both values are read after all the reads for this spell are added.
                 Print(Loc.T("starlight_cmd_read_done", spell.DisplayName,
-                    SpellProgress.Reads(spell.Id), (int)SpellProgress.Rank(spell.Id)));
+                    SpellProgress.Reads(spell.Id), SpellProgress.Rank(spell.Id)));
             }
         }
 
