@@ -147,8 +147,8 @@ namespace StarlightMagic.Pack
             if (!cast.TrySpend()) return false;
 
             // Count and lifetime scale with cast.Extent; the count never drops below one, e.g.
-            // Count 1 at Extent 1.4 rounds to 1, Count 3 at Extent 1.5 gives 5 (4.5 rounds to even
-            // 4? no: RoundToInt(4.5) is 4).
+            // Count 1 at Extent 1.4 rounds to 1, and Count 3 at Extent 1.5 gives 4, as
+            // RoundToInt rounds 4.5 to the even 4.
             int count = Mathf.Max(1, Mathf.RoundToInt(_sentinelCount.Value * cast.Extent));
             float life = _sentinelDuration.Value * cast.Extent;
             for (int i = 0; i < count; i++)
