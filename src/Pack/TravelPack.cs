@@ -302,12 +302,12 @@ namespace StarlightMagic.Pack
             if (keywords.Count > 0)
             {
                 // One deposit may have many colliders; the set counts each root only once.
-                var seen = new System.Collections.Generic.HashSet<GameObject>();
+                var seen = new HashSet<GameObject>();
                 foreach (var col in Physics.OverlapSphere(center, radius, Mask(), QueryTriggerInteraction.Ignore))
                 {
-                    var znetChild = col.GetComponentInParent<ZNetView>();
+                    var netView = col.GetComponentInParent<ZNetView>();
                     // The ZNetView owner is used as the root, falling back to the transform root.
-                    var root = znetChild != null ? znetChild.gameObject : col.transform.root.gameObject;
+                    var root = netView != null ? netView.gameObject : col.transform.root.gameObject;
                     if (!seen.Add(root) || !IsDeposit(root.name, keywords)) continue;
 
                     StarMarker.Place(root.transform.position, new Color(1f, 0.85f, 0.4f), duration, 20f);
