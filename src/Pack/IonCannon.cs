@@ -16,7 +16,7 @@ namespace StarlightMagic.Pack;
 internal static class IonCannon
 {
     private const float BeamHeight = 150f;
-    private static Material? _beamMaterial;
+    private static Material _beamMaterial;
     private static bool _busy;
     private static readonly List<GameObject> _burstPrefabs = new();
 
@@ -25,7 +25,7 @@ internal static class IonCannon
     /// イオンカノンは矢から撃たれたのではないので、当たり判定やネットワーク部品を
     /// 外したコピーを元に爆発を用意しておく。
     /// </remarks>
-    internal static void SetupAssets(Projectile? boltProjectile, Color tint)
+    internal static void SetupAssets(Projectile boltProjectile, Color tint)
     {
         // Cleared first so calling this again does not stack duplicate bursts.
         _burstPrefabs.Clear();
