@@ -10,7 +10,6 @@ namespace StarlightMagic.Framework;
 /// </summary>
 public static class LoadoutPanel
 {
-    private const int SlotCount = 4;
     private const float RowHeight = 34f;
 
     private static GameObject _root;
@@ -84,14 +83,14 @@ public static class LoadoutPanel
             }
         }
 
-        float height = (SlotCount + learned + 5) * RowHeight;
+        float height = (SpellLoadout.SlotCount + learned + 5) * RowHeight;
         _root = gui.CreateWoodpanel(GUIManager.CustomGUIFront.transform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
             Vector2.zero, 420f, height, false);
         _root.name = "StarlightLoadoutPanel";
         float y = height / 2f - RowHeight;
         AddText(Loc.T("starlight_ui_title"), ref y);
 
-        for (int i = 0; i < SlotCount; i++)
+        for (int i = 0; i < SpellLoadout.SlotCount; i++)
         {
             int slot = i;
             SpellDefinition spell = SpellLoadout.Get(slot);

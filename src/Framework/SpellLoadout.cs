@@ -7,7 +7,7 @@ public static class SpellLoadout
 {
     private const string DataKey = "starlightmagic.loadout";
     private const char Separator = '|';
-    private const int SlotCount = 4;
+    public const int SlotCount = 4;
 
     private static Player _owner;
     /// <summary>
